@@ -14,7 +14,7 @@ using S1Shared;
 
 // The scooter rider, posed on top of the game's own skateboard solver.
 //
-// The scooter frame has +x along the board, +y up and +z toward the left grip.
+// The scooter frame has +z along the board, +y up and -x toward the left grip.
 // The first solve on the board is posed by hand and captured relative to the
 // scooter; every later frame reapplies that capture instead of solving again.
 namespace ElectricScooter
