@@ -22,7 +22,8 @@ namespace ElectricScooter
             var deck = board.transform;
             for (var i = 0; i < deck.childCount; i++)
             {
-                if (deck.GetChild(i).name == Name) return deck.GetChild(i);
+                var child = deck.GetChild(i);
+                if (child.name == Name) return child;
             }
             var parts = new GameObject(Name).transform;
             parts.SetParent(deck, false);
@@ -30,8 +31,8 @@ namespace ElectricScooter
             var across = Quaternion.AngleAxis(90f, Vector3.forward);
             Part(parts, "Stem", Vector3.zero, Quaternion.identity, new Vector3(BarThickness, 1f, BarThickness));
             Part(parts, "Handlebar", Vector3.zero, across, new Vector3(BarThickness, GripX, BarThickness));
-            Part(parts, "Grip", new Vector3(-GripX, 0f, 0f), across, new Vector3(GripThickness, GripLength * 0.5f, GripThickness));
-            Part(parts, "Grip", new Vector3(GripX, 0f, 0f), across, new Vector3(GripThickness, GripLength * 0.5f, GripThickness));
+            foreach (var x in new[] { -GripX, GripX })
+                Part(parts, "Grip", new Vector3(x, 0f, 0f), across, new Vector3(GripThickness, GripLength * 0.5f, GripThickness));
             RaiseHandlebar(parts, 0f);
             return parts;
         }
