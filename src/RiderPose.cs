@@ -533,7 +533,7 @@ namespace ElectricScooter
                 {
                     // Riders are matched by the AvatarAnimation instance ID kept at bind time. One
                     // bound with no animation stores 0.
-                    if (r.Animation != id || !r.Snapshot.Captured) continue;
+                    if (r.AnimationID != id || !r.Snapshot.Captured) continue;
                     try { if (r.Valid) r.Snapshot.Apply(); }
                     catch (Exception e) { Warn("the rider's pose was not applied: " + e.Message); }
                     // Only the first matching rider is applied.
@@ -587,7 +587,7 @@ namespace ElectricScooter
             public readonly Transform LeftGrip;
             public readonly Transform RightGrip;
             public readonly BipedIK IK;
-            public readonly int Animation;
+            public readonly int AnimationID;
             public readonly Snapshot Snapshot;
             public readonly Transform LeftHand, RightHand, PelvisTarget, LeftFoot, RightFoot, LeftKnee, RightKnee;
 
@@ -615,7 +615,7 @@ namespace ElectricScooter
                 LeftGrip = leftGrip;
                 RightGrip = rightGrip;
                 var animation = player.Avatar.Animation;
-                Animation = animation != null ? animation.GetInstanceID() : 0;
+                AnimationID = animation != null ? animation.GetInstanceID() : 0;
                 Snapshot = new Snapshot(pelvis, parts);
 
                 LeftHand = Target("Left Hand");
